@@ -54,7 +54,7 @@ namespace Torlerel.ResxMapGenerator
         /// </summary>
         public static void ProcessResourcesFiles(string projectDirectory, string objPath, string projectName)
         {
-            string sevaPath = objPath + "\\TorlerelResxMapGenerator";
+            string sevaPath = Path.Combine(objPath, "TorlerelResxMapGenerator");
             if (!Directory.Exists(sevaPath))
             {
                 Directory.CreateDirectory(sevaPath);
@@ -147,14 +147,13 @@ namespace Torlerel.ResxMapGenerator
             t = t.Replace("{ReplaceNamespace}", projectName);
             t = t.Replace("{ReplaceMapDictionary}", dicString);
 
-            File.WriteAllText(saveFilePath + "\\" + projectName + ".ResxMap.cs", t, Encoding.UTF8);
+            File.WriteAllText(Path.Combine(saveFilePath, projectName + ".ResxMap.cs"), t, Encoding.UTF8);
 
             // This type is declared in System.ComponentModel inside the built project. Types from
             // the compiling assembly take precedence over same-named referenced types, so designer
             // code picks it up without edits.
             string c_ComponentResourceManager =
                 "using System.Globalization;\r\n" +
-                "using Torlerel.Drawing;\r\n" +
                 "using {ReplaceNamespace};\r\n" +
                 "\r\n" +
                 "namespace System.ComponentModel\r\n" +
@@ -238,9 +237,9 @@ namespace Torlerel.ResxMapGenerator
 
             // The output file names are fixed, so each run overwrites the files from the previous
             // run instead of adding new ones.
-            File.WriteAllText(saveFilePath + "\\ComponentResourceManager.cs", c_ComponentResourceManager, Encoding.UTF8);
-            File.WriteAllText(saveFilePath + "\\ResourceManager.cs", c_ResourceManager, Encoding.UTF8);
-            File.WriteAllText(saveFilePath + "\\MyResourceManager.cs", c_MyResourceManager, Encoding.UTF8);
+            File.WriteAllText(Path.Combine(saveFilePath, "ComponentResourceManager.cs"), c_ComponentResourceManager, Encoding.UTF8);
+            File.WriteAllText(Path.Combine(saveFilePath, "ResourceManager.cs"), c_ResourceManager, Encoding.UTF8);
+            File.WriteAllText(Path.Combine(saveFilePath, "MyResourceManager.cs"), c_MyResourceManager, Encoding.UTF8);
         }
 
         private static void ReplacePropertiesResourcesDesignerCS(string projectDirectory)
