@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Globalization;
 
 namespace Example
 {
@@ -18,7 +17,7 @@ namespace Example
             Console.WriteLine("ComponentResourceManager base: " + resources.GetType().BaseType);
 
             var properties = new System.Resources.ResourceManager("Example.Properties.Resources", typeof(Form1).Assembly);
-            Print("Logo", properties.GetObject("Logo", (CultureInfo)null));
+            Print("Logo", properties.GetObject("Logo", null));
             Console.WriteLine("ResourceManager base: " + properties.GetType().BaseType);
         }
 
