@@ -10,6 +10,7 @@ using System.IO;
 using System.Reflection;
 using System.Resources.Extensions;
 using System.Text;
+using System.Text.RegularExpressions;
 
 
 namespace Torlerel.ResxMapGenerator
@@ -31,9 +32,10 @@ namespace Torlerel.ResxMapGenerator
         {
             try
             {
-                // The project name becomes the namespace of the generated code, so spaces are
-                // replaced with underscores to keep it a valid identifier.
-                ResxMapProcessor.ProcessResourcesFiles(ProjectDirectory, ProjectObjDirectory, ProjectName.Replace(" ", "_"));
+                // The project name becomes the namespace of the generated code, so characters that
+                // an identifier can't hold, such as spaces and hyphens, are replaced with underscores,
+                // and an underscore goes before a part that begins with a digit.
+                ResxMapProcessor.ProcessResourcesFiles(ProjectDirectory, ProjectObjDirectory, Regex.Replace(ProjectName, @"[^\w.]|(?<=^|\.)(?=\d)", "_"));
                 return true;
             }
             catch (Exception ex)
@@ -90,8 +92,9 @@ namespace Torlerel.ResxMapGenerator
                 foreach (DictionaryEntry item in resourceReader)
                 {
                     // Only the type names are compared, not the types themselves, so any type
-                    // named Bitmap takes this branch and is cast.
-                    if (item.Value.GetType().Name == typeof(Bitmap).Name)
+                    // named Bitmap takes this branch and is cast. A null value, as a ResXNullRef
+                    // entry gives, is not a bitmap.
+                    if (item.Value?.GetType().Name == typeof(Bitmap).Name)
                     {
                         var base64 = Convert.ToBase64String(BitmapToByteArray((Bitmap)item.Value));
                         // Each line is one collection-initializer entry. Two resource files that
@@ -151,7 +154,8 @@ namespace Torlerel.ResxMapGenerator
 
             // This type is declared in System.ComponentModel inside the built project. Types from
             // the compiling assembly take precedence over same-named referenced types, so designer
-            // code picks it up without edits.
+            // code picks it up without edits. The stream is not disposed, because GDI+ reads from
+            // it for as long as the bitmap lives.
             string c_ComponentResourceManager =
                 "using System.Globalization;\r\n" +
                 "using {ReplaceNamespace};\r\n" +
@@ -174,7 +178,7 @@ namespace Torlerel.ResxMapGenerator
                 "            if ({ReplaceNamespace}.ResxMap.IsBitmap($\"{this.BaseName}.{name}\"))\r\n" +
                 "            {\r\n" +
                 "                var buffer = {ReplaceNamespace}.ResxMap.GetBitmapBuffer($\"{this.BaseName}.{name}\");\r\n" +
-                "                using MemoryStream ms = new(buffer);\r\n" +
+                "                MemoryStream ms = new(buffer);\r\n" +
                 "                return new System.Drawing.Bitmap(ms);\r\n" +
                 "            }\r\n" +
                 "            else\r\n" +
@@ -207,7 +211,7 @@ namespace Torlerel.ResxMapGenerator
                 "            if ({ReplaceNamespace}.ResxMap.IsBitmap($\"{this.BaseName}.{name}\"))\r\n" +
                 "            {\r\n" +
                 "                var buffer = {ReplaceNamespace}.ResxMap.GetBitmapBuffer($\"{this.BaseName}.{name}\");\r\n" +
-                "                using MemoryStream ms = new(buffer);\r\n" +
+                "                MemoryStream ms = new(buffer);\r\n" +
                 "                return new System.Drawing.Bitmap(ms);\r\n" +
                 "            }\r\n" +
                 "            else\r\n" +

@@ -35,6 +35,8 @@ namespace Torlerel.ResxMapGenerator.Tests
                 w.AddTypeConverterResource("pictureBox1.Image", Png(3, 2), BitmapType);
                 w.AddTypeConverterResource("button1.Image", Png(5, 4), BitmapType);
                 w.AddResource("button1.Text", "Hello");
+                // A ResXNullRef entry, as the designer writes for an empty image of a localized form.
+                w.AddResource("button1.BackgroundImage", (object)null);
             });
             WriteResources(Path.Combine("fr", "App.Form1.fr.resources"), w => w.AddTypeConverterResource("button1.Image", Png(7, 1), BitmapType));
 
@@ -52,6 +54,15 @@ namespace Torlerel.ResxMapGenerator.Tests
             Assert.Contains("My_App.ResxMap", ReadGenerated("ComponentResourceManager.cs"));
             Assert.Contains("My_App.ResxMap", ReadGenerated("ResourceManager.cs"));
             Assert.Contains("class ResourceManager", ReadGenerated("MyResourceManager.cs"));
+        }
+
+        [Fact]
+        public void Execute_MakesTheProjectNameAValidNamespace()
+        {
+            Assert.True(Execute("1My-App"));
+
+            Assert.Contains("namespace _1My_App", ReadGenerated("_1My_App.ResxMap.cs"));
+            Assert.Contains("_1My_App.ResxMap", ReadGenerated("ResourceManager.cs"));
         }
 
         [Fact]
@@ -75,14 +86,14 @@ namespace Torlerel.ResxMapGenerator.Tests
             Assert.Empty(Entries(ReadGenerated("My_App.ResxMap.cs")));
         }
 
-        private bool Execute()
+        private bool Execute(string projectName = "My App")
         {
             var task = new TorlerelResxMapGeneratorTask
             {
                 BuildEngine = engine,
                 ProjectDirectory = objDir,
                 ProjectObjDirectory = objDir,
-                ProjectName = "My App",
+                ProjectName = projectName,
             };
             return task.Execute();
         }
