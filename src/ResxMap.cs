@@ -56,10 +56,10 @@ namespace Torlerel.ResxMapGenerator
         /// </summary>
         public static void ProcessResourcesFiles(string projectDirectory, string objPath, string projectName)
         {
-            string sevaPath = Path.Combine(objPath, "TorlerelResxMapGenerator");
-            if (!Directory.Exists(sevaPath))
+            string savePath = Path.Combine(objPath, "TorlerelResxMapGenerator");
+            if (!Directory.Exists(savePath))
             {
-                Directory.CreateDirectory(sevaPath);
+                Directory.CreateDirectory(savePath);
             }
 
             // 搜索所有 .resources 文件
@@ -75,7 +75,7 @@ namespace Torlerel.ResxMapGenerator
 
             // The map file is written after every resource file is read, because each file only
             // appends entries to the shared builder.
-            GenerateCsFile(sevaPath, projectName, sb.ToString());
+            GenerateCsFile(savePath, projectName, sb.ToString());
             ReplacePropertiesResourcesDesignerCS(projectDirectory);
         }
 
@@ -88,7 +88,7 @@ namespace Torlerel.ResxMapGenerator
                 // The key prefix must equal the resource manager's BaseName at runtime, because
                 // the generated GetObject looks up "{BaseName}.{name}". For example,
                 // "App.Form1.resources" with key "button1.Image" gives "App.Form1.button1.Image".
-                string dir = Path.GetFileNameWithoutExtension(file);
+                string baseName = Path.GetFileNameWithoutExtension(file);
                 foreach (DictionaryEntry item in resourceReader)
                 {
                     // Only the type names are compared, not the types themselves, so any type
@@ -100,7 +100,7 @@ namespace Torlerel.ResxMapGenerator
                         // Each line is one collection-initializer entry. Two resource files that
                         // yield the same composite key make the generated dictionary throw on
                         // first use, because the initializer calls Add.
-                        sb.AppendLine($"            {{\"{dir}.{item.Key}\",\"{base64}\"}},");
+                        sb.AppendLine($"            {{\"{baseName}.{item.Key}\",\"{base64}\"}},");
                     }
                 }
                 resourceReader.Close();
@@ -121,7 +121,7 @@ namespace Torlerel.ResxMapGenerator
 
         private static void GenerateCsFile(string saveFilePath, string projectName, string dicString)
         {
-            string t = 
+            string c_ResxMap = 
                 "using System;\r\n" +
                 "using System.Collections.Generic;\r\n" +
                 "\r\n" +
@@ -147,10 +147,10 @@ namespace Torlerel.ResxMapGenerator
                 "}";
             // The namespace is substituted before the map entries, so Base64 text can never be
             // scanned for the namespace placeholder.
-            t = t.Replace("{ReplaceNamespace}", projectName);
-            t = t.Replace("{ReplaceMapDictionary}", dicString);
+            c_ResxMap = c_ResxMap.Replace("{ReplaceNamespace}", projectName);
+            c_ResxMap = c_ResxMap.Replace("{ReplaceMapDictionary}", dicString);
 
-            File.WriteAllText(Path.Combine(saveFilePath, projectName + ".ResxMap.cs"), t, Encoding.UTF8);
+            File.WriteAllText(Path.Combine(saveFilePath, projectName + ".ResxMap.cs"), c_ResxMap, Encoding.UTF8);
 
             // This type is declared in System.ComponentModel inside the built project. Types from
             // the compiling assembly take precedence over same-named referenced types, so designer
