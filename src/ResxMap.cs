@@ -113,8 +113,7 @@ namespace Torlerel.ResxMapGenerator
             {
                 // Saving in RawFormat keeps the image's original encoding, so a PNG stays PNG and
                 // keeps its transparency.
-                ImageFormat fmt = bitmap.RawFormat;
-                bitmap.Save(ms, fmt);
+                bitmap.Save(ms, bitmap.RawFormat);
                 return ms.ToArray();
             }
         }
